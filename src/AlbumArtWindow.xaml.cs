@@ -1,5 +1,3 @@
-using nplay24.Clares;
-using nplay24.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

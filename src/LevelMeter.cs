@@ -230,10 +230,10 @@ namespace nplay24
 				GL.End();
 
 				GL.Begin(PrimitiveType.Polygon);
-				GL.Color4(color.R * level[0], color.G * level[0], color.B * level[0], 0.5f);
+				GL.Color4(color.R * level[ch], color.G * level[ch], color.B * level[ch], 0.5f);
 				GL.Vertex2(0, centerheight);
 				GL.Vertex2(0, 0);
-				GL.Color4(color.R * level[0], color.G * level[0], color.B * level[0], 1.0f);
+				GL.Color4(color.R * level[ch], color.G * level[ch], color.B * level[ch], 1.0f);
 				GL.Vertex2(meterPeak[ch] * width, 0);
 				GL.Vertex2(meterPeak[ch] * width, centerheight);
 				GL.End();

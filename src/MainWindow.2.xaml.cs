@@ -31,7 +31,6 @@ using RadioButton = System.Windows.Controls.RadioButton;
 using System.Windows.Data;
 using System.Security.Cryptography;
 using AudioDSP.Analyzers;
-using GameObserve.Analysis;
 
 
 #pragma warning disable CS8618
@@ -304,9 +303,8 @@ namespace nplay24
             double tt = TheAudioFileReader.TotalTime.TotalSeconds;
             // Maps the reader's time position proportionally onto an index into TheAudioBuffer. If
             // the file is 4:00 long, the position is 1:00 and the buffer has 1,000,000 entries,
-            // the result is 250,000. The "* 2 / 2" applies after the cast to int, so it leaves the
-            // value unchanged and does not round to an even index.
-            var rct = (int)((ct / tt * TheAudioBuffer.Length)) * 2 / 2;
+            // the result is 250,000. The "/ 2 * 2" rounds down to an even index, the left sample.
+            var rct = (int)((ct / tt * TheAudioBuffer.Length)) / 2 * 2;
             return rct;
         }
         private async void DoDetectTempo(bool limitter)
@@ -895,7 +893,7 @@ namespace nplay24
             if (currentLayoutPresetIndex >= LayoutPreset.Items.Count)
             {
                 currentLayoutPresetIndex = -1;
-                resetLayout(isFactorySetting: true);
+                resetLayout(enabled: true);
             }
             else
             {

@@ -40,7 +40,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         get => isReversePlay;
     }
 
-    public enum Modes
+    public enum SoundDeviceModes
     {
         NAudio,
         ASIO,

@@ -75,7 +75,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, System.Windows
 
     public event PropertyChangedEventHandler PropertyChanged;
 
-    protected void OnPropertyChanged(string propertyName)
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this,
             new PropertyChangedEventArgs(propertyName));

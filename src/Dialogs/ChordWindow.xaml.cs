@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using nplay24;
-using nplay24.Video;
 using OpenTK.Mathematics;
 
 namespace nplay24.Dialogs;

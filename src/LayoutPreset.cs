@@ -13,8 +13,8 @@ namespace nplay24
 
         public static List<LayoutPreset> Items { get; } = new List<LayoutPreset>
         {
-            create("Waveforms", "Level,True,False", "Wave,True,False", "FastWave,True,False", "Sonogram,True,False"),
-            create("Spectrum", "Level,True,False", "EQ,True,False", "Keyboard,True,False", "Spectrum,True,False"),
+            create("Waveforms", "Level,True,False", "Wave,True,False", "FastWave,True,False", "Sonogram,True,False", "Chord,False,True"),
+            create("Spectrum", "Level,True,False", "EQ,True,False", "Keyboard,True,False", "Spectrum,True,False", "Chord,False,True"),
             create("Chords", "Keyboard,True,False", "Wave,True,False", "Chord,True,True,40,60,320,320,0,0,0,1"),
         };
 

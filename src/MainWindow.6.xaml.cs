@@ -109,12 +109,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     public async void renew(string path, bool play)
     {
-        var isStem = false;
-        if (IsStemPlayMode)
-        {
-            isStem = createStem(path);
-        }
-        await renewCore(path, isStem);
+        await renewCore(path, IsStemPlayMode);
         if (TheAudioFileReader == null) return;
 
         if (play)
@@ -130,6 +125,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     public async Task renewCore(string path, bool isStem)
     {
+        // The stems are made first when their cache is missing or stale; without them the whole
+        // track plays.
+        if (isStem)
+        {
+            isStem = createStem(path);
+        }
         // Closing first also keeps Draw from seeing the old track at its end while this one loads.
         closeOutput();
         var ticket = ++loadTicket;

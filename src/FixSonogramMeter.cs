@@ -25,6 +25,8 @@ namespace nplay24
             Tex = new Texture();
             Tex.Create(1024, 1024);
             Tex.Bind();
+            // The new texture starts blank: a pending clear would only wipe the picture built here.
+            ClearRequest = false;
 
             if (TheAudioBuffer is null || TheAudioBufferWaveFormat is null)
                 return;

@@ -27,6 +27,8 @@ namespace nplay24
 			t.Bind();
 
 			Tex = t;
+			// The new texture starts blank: a pending clear would only wipe the picture built here.
+			ClearRequest = false;
 			if (TheAudioBuffer == null) return;
 			// Source samples per texture column; a buffer of 8,192,000 values gives 2000 per
 			// column.

@@ -204,10 +204,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             KeyColor = Color4.FromHsv(new System.Numerics.Vector4((float)Random.Shared.NextDouble(), 0.6f, 1, 1));
         }
 
-        foreach (var m in Meters)
+        // The sonogram fills MaxKeyBuffer, which the waveform's key colours read, so it goes first.
+        foreach (var m in Meters.OrderByDescending(m => m is FixSonogramMeter))
         {
-            m.SetTexture();
             m.Clear();
+            m.SetTexture();
         }
         ChordWindow.Instance?.Clear();
         LevelMeter.Reset();
@@ -414,10 +415,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         TheWaveOut?.Stop();
         if (TheAudioFileReader != null)
         {
-            TheAudioFileReader.Position = 0;
+            // Played backwards, a track starts from its end.
+            TheAudioFileReader.Position = IsReversePlay ? TheAudioFileReader.Length : 0;
         }
         Mode = Modes.Stop;
-        foreach (var m in Meters)
+        // The whole-track pictures stay: the track is still loaded.
+        foreach (var m in Meters.Where(m => m is not (FixWaveMeter or FixSonogramMeter)))
         {
             m.Clear();
         }

@@ -335,9 +335,25 @@ namespace nplay24
         }
 
         /// <summary>
-        /// In edit mode a left drag moves a floating meter.
+        /// Mouse input outside edit mode, for meters that take clicks (the keyboard).
         /// </summary>
         public virtual void OnMouseDown(MouseButtonEventArgs e)
+        {
+        }
+
+        public virtual void OnMouseMove(MouseEventArgs e)
+        {
+        }
+
+        public virtual void OnMouseUp(MouseButtonEventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// In edit mode a left drag moves a floating meter. MeterGLWpfControl sends edit-mode input
+        /// here for every meter, whatever its overrides do with clicks.
+        /// </summary>
+        public void DragMouseDown(MouseButtonEventArgs e)
         {
             if (e.ChangedButton != MouseButton.Left || !MW.IsEditMode || !IsFloating) return;
             BringToFront();
@@ -348,14 +364,14 @@ namespace nplay24
             e.Handled = true;
         }
 
-        public virtual void OnMouseMove(MouseEventArgs e)
+        public void DragMouseMove(MouseEventArgs e)
         {
             if (!dragging) return;
             var d = e.GetPosition(MW.FloatCanvas) - dragStart;
             FloatingRect = new Rect(dragRect.X + d.X, dragRect.Y + d.Y, dragRect.Width, dragRect.Height);
         }
 
-        public virtual void OnMouseUp(MouseButtonEventArgs e)
+        public void DragMouseUp(MouseButtonEventArgs e)
         {
             if (!dragging) return;
             dragging = false;

@@ -26,19 +26,23 @@ namespace nplay24
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {
             base.OnMouseDown(e);
-            Meter?.OnMouseDown(e);
+            // In edit mode every meter, the keyboard too, is dragged rather than clicked.
+            if (MeterBase.MW.IsEditMode) Meter?.DragMouseDown(e);
+            else Meter?.OnMouseDown(e);
         }
 
         protected override void OnMouseUp(MouseButtonEventArgs e)
         {
             base.OnMouseUp(e);
-            Meter?.OnMouseUp(e);
+            if (MeterBase.MW.IsEditMode) Meter?.DragMouseUp(e);
+            else Meter?.OnMouseUp(e);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            Meter?.OnMouseMove(e);
+            if (MeterBase.MW.IsEditMode) Meter?.DragMouseMove(e);
+            else Meter?.OnMouseMove(e);
         }
 
         protected override void OnMouseWheel(MouseWheelEventArgs e)

@@ -97,12 +97,15 @@ namespace nplay24
         }
 
         /// <summary>
-        /// Bits (bit 0 = C) of the n strongest pitch classes.
+        /// Bits (bit 0 = C) of the n strongest pitch classes; 0 when fewer than n carry at least a
+        /// tenth of the strongest one's energy.
         /// </summary>
         private uint strongest(int n)
         {
+            var sounding = Enumerable.Range(0, 12).Where(i => Chroma[i] >= 0.1).OrderByDescending(i => Chroma[i]).Take(n).ToList();
+            if (sounding.Count < n) return 0;
             uint bits = 0;
-            foreach (var pc in Enumerable.Range(0, 12).OrderByDescending(i => Chroma[i]).Take(n))
+            foreach (var pc in sounding)
             {
                 bits |= 1u << pc;
             }

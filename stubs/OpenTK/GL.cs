@@ -23,8 +23,6 @@ namespace OpenTK.Graphics.OpenGL
 
         public static void Translate(float x, float y, float z) { }
 
-        public static void Translate(double x, double y, double z) { }
-
         public static void BlendFunc(BlendingFactor sfactor, BlendingFactor dfactor) { }
 
         public static void Enable(EnableCap cap) { }
@@ -56,8 +54,6 @@ namespace OpenTK.Graphics.OpenGL
         public static void TexCoord2(int s, int t) { }
 
         public static void TexCoord2(float s, float t) { }
-
-        public static void TexCoord2(double s, double t) { }
 
         // Each call hands out a new id, as a real driver would.
         public static int GenTexture()
@@ -160,7 +156,6 @@ namespace OpenTK.Graphics.OpenGL
     {
         Rgb = 0x1907,
         Rgba = 0x1908,
-        Bgra = 0x80E1,
     }
 
     public enum PixelType

@@ -34,7 +34,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     // The last stage before the output; its Volume is kept up to date by updateVolume.
     private VolumeSampleProvider? volumeProvider;
 
-    // Latency of the current output in ms, subtracted from the reader time to get what is heard.
+    // Latency of the current output in ms, between the reader time and what is heard.
     private double outputLatencyMs;
 
     private const int MaxRecentFiles = 10;
@@ -136,7 +136,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var ticket = ++loadTicket;
         try
         {
-            var (buffer, format, bassLine) = await Task.Run(() => decodeFile(path));
+            // Stems play from the cached mix (44.1 kHz), so the buffer is decoded from it too.
+            var (buffer, format, bassLine) = await Task.Run(() => decodeFile(isStem ? SpleeterWindow.GetAudioFilePath(path, "") : path));
             // A later load (e.g. Next pressed again) was started meanwhile: it wins.
             if (ticket != loadTicket) return;
             TheAudioBuffer = buffer;
@@ -164,7 +165,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             {
                 // Only the buffer reader plays backwards; the setter turns the flag off for stems.
                 IsReversePlay = false;
-                updateStemMix();
+                resetStemMix();
             }
 
             TheMeteringSampleProvider = new MeteringSampleProvider(reader.ToSampleProvider());
@@ -589,12 +590,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     #region Timing and drawing
 
     /// <summary>
-    /// The position being heard now: the reader is ahead by the output latency.
+    /// The position being heard now: the reader is ahead by the output latency, or behind it when
+    /// playing backwards.
     /// </summary>
     public TimeSpan GetMeteringTime()
     {
         if (TheAudioFileReader == null) return TimeSpan.Zero;
-        var ms = TheAudioFileReader.CurrentTime.TotalMilliseconds - outputLatencyMs - TimingCompensationMilliSec;
+        var latency = outputLatencyMs + TimingCompensationMilliSec;
+        var ms = TheAudioFileReader.CurrentTime.TotalMilliseconds + (IsReversePlay ? latency : -latency);
         return TimeSpan.FromMilliseconds(Math.Max(0, ms));
     }
 
@@ -624,7 +627,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var reader = TheAudioFileReader;
         if (reader != null)
         {
-            if (Mode == Modes.AB && reader.CurrentTime >= timeB)
+            // Played backwards, B lies before A.
+            if (Mode == Modes.AB && (IsReversePlay ? reader.CurrentTime <= timeB : reader.CurrentTime >= timeB))
             {
                 reader.CurrentTime = timeA;
             }

@@ -2,17 +2,20 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using NVorbis.NAudioSupport;
 
 namespace nplay24
 {
     /// <summary>
     /// Splits a track into drums, bass, vocal and other with the external spleeter program and
-    /// keeps them, with the whole mix as WAV, in a cache beside the track.
+    /// keeps them, with the whole mix as WAV, in a cache under the config folder.
     /// </summary>
     public partial class SpleeterWindow : Window
     {
@@ -35,11 +38,13 @@ namespace nplay24
 
         /// <summary>
         /// The cache file of a stem type ("drums", "bass", "vocal", "other"; "" is the whole mix):
-        /// &lt;folder&gt;/.stems/&lt;file name&gt;/&lt;type&gt;.wav, the mix as mix.wav.
+        /// &lt;config folder&gt;/stems/&lt;hash of the full path&gt;/&lt;type&gt;.wav, the mix as mix.wav. Kept
+        /// out of the music folders, so that no browser list or shuffle takes them for songs.
         /// </summary>
         public static string GetAudioFilePath(string original, string type)
         {
-            var dir = Path.Combine(Path.GetDirectoryName(original) ?? "", ".stems", Path.GetFileName(original));
+            var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(original))));
+            var dir = Path.Combine(MainWindow.GetConfigDirectory(), "stems", hash);
             return Path.Combine(dir, (type == "" ? "mix" : type) + ".wav");
         }
 
@@ -59,7 +64,8 @@ namespace nplay24
                     using WaveStream reader = Path.GetExtension(path).Equals(".ogg", StringComparison.OrdinalIgnoreCase)
                         ? new VorbisWaveReader(path)
                         : new AudioFileReader(path);
-                    WaveFileWriter.CreateWaveFile16(tempMix, reader.ToSampleProvider());
+                    // spleeter works and writes at 44.1 kHz, so the mix played beside its stems is too.
+                    WaveFileWriter.CreateWaveFile16(tempMix, new WdlResamplingSampleProvider(reader.ToSampleProvider(), 44100));
                 });
 
                 var code = await runSpleeter(outDir, tempMix);

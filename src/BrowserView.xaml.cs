@@ -212,6 +212,8 @@ namespace nplay24
         {
             if (e.PropertyName == nameof(MainWindow.PlayingBItem))
                 browserGrid.Update();
+            else if (e.PropertyName == nameof(MainWindow.FromSubDirectory))
+                Reload();
         }
 
         // Folders first by name, then files by SortMode; ties fall back to the path.

@@ -137,6 +137,13 @@ public partial class MainWindow
         createDirMenu();
     }
 
+    // The folder changes in many places (the grid, a typed path, the pipe...), so the menu is
+    // brought up to date each time it opens.
+    private void DirMenuItem_SubmenuOpened(object sender, RoutedEventArgs e)
+    {
+        createDirMenu();
+    }
+
     private static System.Windows.Media.Color toColor(Color4 c)
     {
         return System.Windows.Media.Color.FromRgb((byte)(Math.Clamp(c.R, 0, 1) * 255), (byte)(Math.Clamp(c.G, 0, 1) * 255), (byte)(Math.Clamp(c.B, 0, 1) * 255));

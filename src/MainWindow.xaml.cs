@@ -254,6 +254,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged, System.Windows
             conf.AppendLine($"Top {(int)Top}");
         }
 
+        // An open album window records its size and place only in its own Closing, which runs later.
+        var album = AlbumArtWindow.Instance;
+        if (album != null)
+        {
+            AlbumArtWindow.SWidth = album.Width;
+            AlbumArtWindow.SHeight = album.Height;
+            AlbumArtWindow.STop = album.Top;
+            AlbumArtWindow.SLeft = album.Left;
+        }
         conf.AppendLine($"AlbumWindow {AlbumArtWindow.Instance != null}");
         conf.AppendLine($"AlbumWidth {AlbumArtWindow.SWidth}");
         conf.AppendLine($"AlbumHeight {AlbumArtWindow.SHeight}");

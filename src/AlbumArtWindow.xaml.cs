@@ -105,9 +105,8 @@ namespace nplay24
 
             MainWindow? mw = MainWindow.Instance;
             List<BItem>? bitems = mw?.BrowserView1?.BItems ?? null;
-            // Without a browser item list no menu is built or opened, although ctxmenu has already
-            // been set.
-            if (bitems == null) { return; }
+            // Without a browser item list no menu is built or opened, so ctxmenu is reset at once.
+            if (bitems == null) { ctxmenu = null; return; }
             if (IsFavEnabled && Bookmark.BookmarkDic.Count > 0)
             {
                 MenuItem fav = new MenuItem();
@@ -256,6 +255,7 @@ namespace nplay24
         {
             if (mouseMode == MouseModes.DragStandby)
             {
+                mouseMode = MouseModes.Default;
                 MW!.ClickPlayButton();
             }
         }
@@ -322,8 +322,8 @@ namespace nplay24
 
         private void Window_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Only the handler is detached here; the timer itself is not stopped.
             theDispatcherTimer.Tick -= TheDispatcherTimer_Tick;
+            theDispatcherTimer.Stop();
         }
 
 

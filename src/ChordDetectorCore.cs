@@ -215,6 +215,8 @@ namespace nplay24
 
             // ベストコードのリストに挿入 -> List<>
             // 同一ならそのままで、新規ならば上に挿入する。
+            // A silent buffer scores nothing, so no chord was found and the lists stay as they are.
+            if (max_cs == 0) return;
 
             var bchords = BestChordMatrixItems[bass];
             // Remove and then insert at 0 keeps each chord at most once and moves a repeat to the

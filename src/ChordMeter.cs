@@ -54,15 +54,16 @@ namespace nplay24
 
             if (TheAudioBuffer is not null && TheWaveOut is not null && TheMeteringSampleProvider is not null)
             {
-                // Bin spacing of a 16384-point FFT, e.g. 44100 Hz gives about 1.35 Hz per bin.
+                // Bin spacing of TheRawFFTResult, the lower half of a 32768-point FFT, e.g. 44100 Hz
+                // gives about 1.35 Hz per bin.
                 double freqResolution = TheAudioBufferWaveFormat.SampleRate * 0.5 / 16384;
 
                 double f1 = Util.GetFreq_0(27);
                 double f2 = Util.GetFreq_0(27 + 12 * OCTAVES);
 
                 int startIndex = (int)(f1 / freqResolution);
-                // Capped at 8192, half the FFT size, the bins below Nyquist.
-                int endIndex = Math.Min(8192, (int)(f2 / freqResolution));
+                // Capped at FFT_SAMPLES, half the FFT size, the bins below Nyquist.
+                int endIndex = Math.Min(FFT_SAMPLES, (int)(f2 / freqResolution));
 
                 GL.Begin(PrimitiveType.Triangles);
 

@@ -19,11 +19,17 @@ namespace nplay24
         {
             if (Path.GetExtension(bi.Path).ToLower() == ".mp3")
             {
-                // This open is outside the try, so an unreadable MP3 throws here instead of
-                // returning false.
-                using (TagLib.File tf = TagLib.File.Create(bi.Path))
+                // An unreadable or corrupt MP3 returns false, as the TagLib fallback below does.
+                try
                 {
-                    bi.Track = (int)tf.Tag.Track;
+                    using (TagLib.File tf = TagLib.File.Create(bi.Path))
+                    {
+                        bi.Track = (int)tf.Tag.Track;
+                    }
+                }
+                catch
+                {
+                    return false;
                 }
 
                 // The ID3v2 parser returns true even when it finds no frames, so the v1 and TagLib
@@ -39,7 +45,7 @@ namespace nplay24
 
             try
             {
-                TagLib.File file = TagLib.File.Create(bi.Path);
+                using TagLib.File file = TagLib.File.Create(bi.Path);
                 bi.Year = file.Tag.Year.ToString();
                 bi.Album = file.Tag.Album;
                 bi.Artist = file.Tag.FirstPerformer;
@@ -57,8 +63,6 @@ namespace nplay24
                     image.EndInit();
                     bi.ImageSource = image;
                 }
-                // On an exception the file is not disposed, because the catch skips this line.
-                file?.Dispose();
                 return true;
             }
             catch
@@ -113,9 +117,8 @@ namespace nplay24
                 else
                     return false;
 
-                // The size is read as a plain 32-bit big-endian value, not as synchsafe 7-bit
-                // bytes. Its top bit can make it negative, which is rejected.
-                int size = header[6] << 24 | header[7] << 16 | header[8] << 8 | header[9];
+                // The size is stored as synchsafe bytes of 7 bits each.
+                int size = header[6] << 21 | header[7] << 14 | header[8] << 7 | header[9];
                 if (size < 0)
                     return false;
                 long remaining = fs.Length - fs.Position;
@@ -145,6 +148,9 @@ namespace nplay24
                     int frameSize = 0;
                     if (idSize == 3)
                         frameSize = body[pos] << 16 | body[pos + 1] << 8 | body[pos + 2];
+                    else if (idSize == 4 && header[3] == 4)
+                        // Version 2.4 frame sizes are synchsafe, like the tag size.
+                        frameSize = body[pos] << 21 | body[pos + 1] << 14 | body[pos + 2] << 7 | body[pos + 3];
                     else if (idSize == 4)
                         frameSize = body[pos] << 24 | body[pos + 1] << 16 | body[pos + 2] << 8 | body[pos + 3];
                     pos += idSize;
@@ -161,7 +167,7 @@ namespace nplay24
                         Encoding enc = Encoding.Unicode;
                         // Encoding byte 0 is read as Shift_JIS and not Latin-1, so Japanese text
                         // works. Byte 1 defaults to little-endian UTF-16 unless a big-endian BOM
-                        // follows, and any other value also falls to UTF-16.
+                        // follows, byte 2 is big-endian UTF-16 and byte 3 is UTF-8.
                         switch (body[pos++])
                         {
                             case 0:
@@ -170,6 +176,12 @@ namespace nplay24
                             case 1:
                                 if (pos + 1 < body.Length && body[pos] == 0xFE && body[pos + 1] == 0xFF)
                                     enc = Encoding.BigEndianUnicode;
+                                break;
+                            case 2:
+                                enc = Encoding.BigEndianUnicode;
+                                break;
+                            case 3:
+                                enc = Encoding.UTF8;
                                 break;
                         }
                         // Any BOM bytes stay in the text and are later removed through trimChars,
@@ -193,9 +205,11 @@ namespace nplay24
                                         p++;
                                     // Skips the terminating zero and the one-byte picture type.
                                     p += 2;
-                                    while (p < end && body[p] != 0)
-                                        p++;
-                                    p++;
+                                    // A UTF-16 description (encoding 1 or 2) ends with two zero bytes.
+                                    int step = body[pos] == 1 || body[pos] == 2 ? 2 : 1;
+                                    while (p < end && (body[p] != 0 || body[p + step - 1] != 0))
+                                        p += step;
+                                    p += step;
                                     int len = frameSize - (p - pos);
                                     byte[] image = new byte[len];
                                     Array.Copy(body, p, image, 0, len);
@@ -205,9 +219,10 @@ namespace nplay24
                                 {
                                     // encoding, format, picture type, description
                                     int p = pos + 5;
-                                    while (p < end && body[p] != 0)
-                                        p++;
-                                    p++;
+                                    int step = body[pos] == 1 ? 2 : 1;
+                                    while (p < end && (body[p] != 0 || body[p + step - 1] != 0))
+                                        p += step;
+                                    p += step;
                                     int len = frameSize - (p - pos);
                                     byte[] image = new byte[len];
                                     Array.Copy(body, p, image, 0, len);
@@ -232,6 +247,9 @@ namespace nplay24
                         bi.Album = album?.Trim(trimChars);
                     if (frames.TryGetValue("TYER", out string year))
                         bi.Year = year?.Trim(trimChars);
+                    // Version 2.4 keeps the year at the start of the TDRC timestamp instead.
+                    else if (frames.TryGetValue("TDRC", out string date))
+                        bi.Year = date?.Trim(trimChars).Split('-')[0];
                 }
                 else if (idSize == 3)
                 {

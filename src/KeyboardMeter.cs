@@ -114,16 +114,16 @@ namespace nplay24
 				// Additive blending lets overlapping spectrum bars add up in brightness.
 				OpenTK.Graphics.OpenGL.GL.BlendFunc(OpenTK.Graphics.OpenGL.BlendingFactor.One, OpenTK.Graphics.OpenGL.BlendingFactor.One);
 				OpenTK.Graphics.OpenGL.GL.Color4(ForeColor.R, ForeColor.G, ForeColor.B, 0.5f);
-				// Assumes a 16384 point FFT, so each bin covers half the sample rate divided by
-				// 16384; at 44100 Hz that is about 1.35 Hz.
+				// TheRawFFTResult holds the 16384 bins below Nyquist of a 32768 point FFT, so each
+				// bin covers half the sample rate divided by 16384; at 44100 Hz that is about 1.35 Hz.
 				double deltaFreq = TheAudioBufferWaveFormat.SampleRate * 0.5 / 16384; // Pitch resolution [Hz/bin]
 				int start_note = STARTKEY;
 				double startfreq = Util.GetFreq_0(start_note);
 				double top_note = start_note + 12 * numkeys;
 				double endfreq = Util.GetFreq_0(top_note);
 				int start_peakbin = (int)(startfreq / deltaFreq);
-				// Bins are capped at 8192, the number below Nyquist.
-				int end_peakbin = Math.Min(8192, (int)(endfreq / deltaFreq));
+				// Bins are capped at FFT_SAMPLES, the number below Nyquist.
+				int end_peakbin = Math.Min(FFT_SAMPLES, (int)(endfreq / deltaFreq));
 				OpenTK.Graphics.OpenGL.GL.Begin(OpenTK.Graphics.OpenGL.PrimitiveType.Quads);
 				double keywidth = KeyWidth / 2.0;
 				// Bar brightness is scaled against the average level and clamped to 1.

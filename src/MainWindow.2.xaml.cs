@@ -819,6 +819,11 @@ namespace nplay24
                         }
                         catch (Exception) { }
                     }
+                    // Files that could not be deleted are reported with the count that was.
+                    if (cnt != aList.Count)
+                    {
+                        MessageBox.Show($"STEM キャッシュファイル {aList.Count} 個のうち {cnt} 個を削除しました。{aList.Count - cnt} 個は削除できませんでした。");
+                    }
                 }
             }
             BrowserView1.LoadDirectory(fileList[0], true, true, -1);

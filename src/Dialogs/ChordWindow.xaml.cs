@@ -154,8 +154,8 @@ public partial class ChordWindow : Window
                 {
                     List<ChordDetectorCore.ChordMatrixItem> arr = ChordDetectorCore.BestChordMatrixItems[tmpkey];
                     // A key's best list can hold fewer entries than the number of columns, so a
-                    // click on an empty slot does nothing.
-                    if (arr.Count <= tmppos) return;
+                    // click on an empty slot does nothing, and its release resumes nothing.
+                    if (arr.Count <= tmppos) { isPlayed = false; return; }
 
                     ChordDetectorCore.ChordMatrixItem item = arr[tmppos];
                     isPlayed = MainWindow.Instance.IsPlaying;
@@ -342,7 +342,7 @@ public partial class ChordWindow : Window
         if (e.LeftButton == MouseButtonState.Pressed||e.RightButton == MouseButtonState.Pressed)
         {
             ChordName? chordName = ChordDetectorCore.TopChordMatrixItem?.ChordName;
-            if (chordName == null) return;
+            if (chordName == null) { isPlayed = false; return; }
 
             oneChordTextBlock.Text = chordName?.Text;
             oneChordGrid.Background = KeyColorBrushes[chordName!.Bass];

@@ -46,6 +46,15 @@ public class ChordDetectorCoreTests
     }
 
     [Fact]
+    public void DetectChordMatrix_SilenceFilesNoChord()
+    {
+        ChordDetectorCore.Detect_ChordMatrix(chroma(0, 4, 7), new double[12], 0);
+        ChordDetectorCore.Detect_ChordMatrix(new double[12], new double[12], 2);
+
+        Assert.Empty(ChordDetectorCore.BestChordMatrixItems[2]);
+    }
+
+    [Fact]
     public void DetectNew_NamesPlainAndSlashChords()
     {
         var names = new List<ChordName>();

@@ -113,16 +113,16 @@ namespace nplay24
                 fav.Header = "Favorites";
                 List<BItem> bbs = Bookmark.BookmarkDic
                     .Select(a => a.Value).ToList();
-                // Favourites are listed in order of Name2 so the submenu does not follow
+                // Favourites are listed in order of DisplayName so the submenu does not follow
                 // dictionary order.
                 bbs.Sort((a, b) =>
                 {
-                    return string.Compare(a.Name2, b.Name2);
+                    return string.Compare(a.DisplayName, b.DisplayName);
                 });
                 foreach (BItem b in bbs)
                 {
                     MenuItem mi = new MenuItem();
-                    mi.Header = b.Name2;
+                    mi.Header = b.DisplayName;
                     mi.InputGestureText = b.Artist;
                     if (mw!.CurrentFilePath == b.Path)
                     {
@@ -156,7 +156,7 @@ namespace nplay24
                     if (b.IsDir == false)
                     {
                         MenuItem mi = new MenuItem();
-                        mi.Header = b.Name2;
+                        mi.Header = b.DisplayName;
                         mi.InputGestureText = b.Artist;
                         if (mw!.CurrentFilePath == b.Path)
                         {
@@ -204,12 +204,12 @@ namespace nplay24
                     .Select(a => a.Value).ToList();
                 bbs.Sort((a, b) =>
                 {
-                    return string.Compare(a.Name2, b.Name2);
+                    return string.Compare(a.DisplayName, b.DisplayName);
                 });
                 foreach (BItem b in bbs)
                 {
                     MenuItem mi = new MenuItem();
-                    mi.Header = b.Name2;
+                    mi.Header = b.DisplayName;
                     mi.InputGestureText = b.Artist;
                     if (mw!.CurrentFilePath == b.Path)
                     {

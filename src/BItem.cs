@@ -20,7 +20,7 @@ namespace nplay24
         public bool IsStar { get; set; }
         public ImageSource? ImageSource { get; set; }
 
-        public string Name2 => string.IsNullOrEmpty(Title) ? Name : Title;
+        public string DisplayName => string.IsNullOrEmpty(Title) ? Name : Title;
 
         public BItem Clone()
         {

@@ -228,7 +228,7 @@ namespace nplay24
                 {
                     c = SortMode switch
                     {
-                        SortModes.Title => compare(a.Name2, b.Name2),
+                        SortModes.Title => compare(a.DisplayName, b.DisplayName),
                         SortModes.Artist => compare(a.Artist, b.Artist),
                         SortModes.Album => compare(a.Album, b.Album),
                         SortModes.Track => a.Track.CompareTo(b.Track),
@@ -353,7 +353,7 @@ namespace nplay24
                     drawText(dc, "📁", 18, y, 18, fg);
 
                 double x = d.left_x;
-                drawText(dc, b.IsDir ? b.Name : b.Name2, x, y, d.w_title, fg);
+                drawText(dc, b.IsDir ? b.Name : b.DisplayName, x, y, d.w_title, fg);
                 x += d.w_title;
                 drawText(dc, b.Artist, x, y, d.w_artist, fg);
                 x += d.w_artist;

@@ -29,7 +29,7 @@ namespace nplay24
 
             int SKIP = 8;
 
-            double sec = MW.GetMeteringTimeSeconds2();
+            double sec = MW.GetMeteringTimeSeconds();
             double length = TheAudioFileReader.TotalTime.TotalSeconds;
             // Play position mapped to a sample index in the interleaved buffer.
             long waveo = (long)((sec / length) * TheAudioBuffer.LongLength);

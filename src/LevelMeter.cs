@@ -82,7 +82,7 @@ namespace nplay24
 		{
 			if (TheAudioBuffer == null || TheWaveOut == null || TheMeteringSampleProvider == null || TheAudioFileReader == null) return;
 
-			double meteringtime = MW.GetMeteringTimeSeconds2();
+			double meteringtime = MW.GetMeteringTimeSeconds();
 			double totaltime = TheAudioFileReader.TotalTime.TotalSeconds;
 			// Maps the play time to an index in the interleaved stereo buffer and moves it down to
 			// an even index so idx is the left sample.

@@ -57,7 +57,7 @@ namespace nplay24
                 };
                 mi.Click += (s, e) =>
                 {
-                    de(ShuffleAllRootFolder);
+                    openDirectory(ShuffleAllRootFolder);
                 };
                 DirMenuItem.Items.Add(mi);
 
@@ -92,7 +92,7 @@ namespace nplay24
                 };
                 mi.Click += (s, e) =>
                 {
-                    de(System.IO.Path.GetDirectoryName(CurrentFilePath));
+                    openDirectory(System.IO.Path.GetDirectoryName(CurrentFilePath));
                     BrowserView1.SetCursor(CurrentFilePath, -1);
                 };
                 DirMenuItem.Items.Add(mi);
@@ -108,7 +108,7 @@ namespace nplay24
                 };
                 mi.Click += (s, e) =>
                 {
-                    de(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
+                    openDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
                 };
                 DirMenuItem.Items.Add(mi);
             }
@@ -121,7 +121,7 @@ namespace nplay24
                 };
                 mi.Click += (s, e) =>
                 {
-                    de(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                    openDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                 };
                 DirMenuItem.Items.Add(mi);
             }
@@ -134,7 +134,7 @@ namespace nplay24
                 };
                 mi.Click += (s, e) =>
                 {
-                    de(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+                    openDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
                 };
                 DirMenuItem.Items.Add(mi);
             }
@@ -157,7 +157,7 @@ namespace nplay24
 
                     // The loop variable is captured per iteration, so each item opens its own
                     // drive.
-                    mi.Click += (s, e) => de(drive);
+                    mi.Click += (s, e) => openDirectory(drive);
                     DirMenuItem.Items.Add(mi);
                 }
                 catch (Exception) { }
@@ -168,11 +168,11 @@ namespace nplay24
 
             // The list is copied so that a middle-click can remove an entry from
             // RecentlyOpenedDirPaths without touching the collection this loop runs over.
-            var abc = RecentlyOpenedDirPaths.ToList();
-            abc.Sort();
+            var sortedDirs = RecentlyOpenedDirPaths.ToList();
+            sortedDirs.Sort();
 
             var pDir = "";
-            foreach (var dir in abc)
+            foreach (var dir in sortedDirs)
             {
                 if (!Directory.Exists(dir)) continue;
 
@@ -201,7 +201,7 @@ namespace nplay24
                 };
 
 
-                mi.Click += (s2, e2) => de(dir);
+                mi.Click += (s2, e2) => openDirectory(dir);
 
                 mi.MouseDown += (s3, e3) =>
                 {
@@ -297,15 +297,14 @@ namespace nplay24
         }
 
 
-        private int getCounter()
+        private int getBufferIndex()
         {
             double ct = TheAudioFileReader.CurrentTime.TotalSeconds;
             double tt = TheAudioFileReader.TotalTime.TotalSeconds;
             // Maps the reader's time position proportionally onto an index into TheAudioBuffer. If
             // the file is 4:00 long, the position is 1:00 and the buffer has 1,000,000 entries,
             // the result is 250,000. The "/ 2 * 2" rounds down to an even index, the left sample.
-            var rct = (int)((ct / tt * TheAudioBuffer.Length)) / 2 * 2;
-            return rct;
+            return (int)(ct / tt * TheAudioBuffer.Length) / 2 * 2;
         }
         private async void DoDetectTempo(bool limitter)
         {
@@ -318,16 +317,16 @@ namespace nplay24
             if (TheAudioBuffer == null) { recalcingTempo = false; return; }
             var tempo = await Task.Run(() =>
             {
-                var rct = getCounter();
+                var startIndex = getBufferIndex();
                 // Analyses at most 30 seconds' worth of samples from the current position, and
                 // leaves a 15-second margin before the end of the buffer. Near the end of the song
                 // this count shrinks or goes negative, so the > 8192 check below skips detection
                 // there.
-                var sampleCount = Math.Min(TheAudioBufferWaveFormat.SampleRate * 30, TheAudioBuffer.Length - rct - TheAudioBufferWaveFormat.SampleRate * 15);
+                var sampleCount = Math.Min(TheAudioBufferWaveFormat.SampleRate * 30, TheAudioBuffer.Length - startIndex - TheAudioBufferWaveFormat.SampleRate * 15);
                 if (sampleCount > 8192)
                 {
                     var td = new TempoDetector();
-                    return td.Detect(TheAudioBuffer, rct, sampleCount, TheAudioBufferWaveFormat.SampleRate);
+                    return td.Detect(TheAudioBuffer, startIndex, sampleCount, TheAudioBufferWaveFormat.SampleRate);
                 }
                 else return -1;
             });
@@ -337,23 +336,22 @@ namespace nplay24
             }
             else
             {
-                var n = (double)tempo;
                 if (limitter)
                 {
                     // With the limiter on, a new estimate within 10% of the current tempo is taken
                     // as it is. A bigger jump is treated as a possible octave or ratio error and
                     // is snapped against the tapped tempo instead. If CurrentTempo is 0, the
                     // division gives infinity or NaN and the comparison is false.
-                    if (Math.Abs(CurrentTempo - n) / CurrentTempo < 0.1)
+                    if (Math.Abs(CurrentTempo - tempo) / CurrentTempo < 0.1)
                     {
-                        CurrentTempo = n;
+                        CurrentTempo = tempo;
                     }
                     else
                         CurrentTempo = adjustTempo(tempo, tapTempo);
                 }
                 else
                 {
-                    CurrentTempo = n;
+                    CurrentTempo = tempo;
                 }
 
             }
@@ -388,7 +386,7 @@ namespace nplay24
             }
             // Averages the interval over the kept taps. Five taps over 2000 ms give 500 ms per
             // beat, which is 120 BPM.
-            var dd = (double)(now - tempoTicks[0]) / (double)(tempoTicks.Count - 1);
+            var dd = (double)(now - tempoTicks[0]) / (tempoTicks.Count - 1);
             tapTempo = 60000.0 / dd;
 
 
@@ -610,9 +608,9 @@ namespace nplay24
 
         private void updateStemMix()
         {
-            var rd = TheAudioFileReader as WaveMixerStream16_32;
-            if (rd == null) return;
-            var allv = (float)(VolumeVal / 100.0);
+            var mixer = TheAudioFileReader as WaveMixerStream16_32;
+            if (mixer == null) return;
+            var masterVolume = (float)(VolumeVal / 100.0);
 
             // Bypass mode silences channels 0 to 3 and plays channel 4 at the master volume.
             // Otherwise the stems are mixed and channel 4 is muted, so the two are never heard
@@ -621,22 +619,21 @@ namespace nplay24
             {
                 foreach (var s in StemParams)
                 {
-                    rd.Mix[s.Index] = 0;
+                    mixer.Mix[s.Index] = 0;
                 }
-                rd.Mix[4] = allv;
+                mixer.Mix[4] = masterVolume;
                 return;
             }
 
             foreach (var s in StemParams)
             {
-                rd.Mix[s.Index] = s.Enabled ? allv * s.Volume : 0;
+                mixer.Mix[s.Index] = s.Enabled ? masterVolume * s.Volume : 0;
             }
-            rd.Mix[4] = 0;
+            mixer.Mix[4] = 0;
         }
 
         private void setupStemUniformGrid()
         {
-            var ug = stemUniformGrid;
             StemParams = new StemParam[4];
             string[] names = ["Drums", "Bass", "Vocal", "Other"];
             for (int i = 0; i < StemParams.Length; i++)
@@ -649,17 +646,17 @@ namespace nplay24
                     Index = i,
                 };
 
-                var b = (Button)(ug.Children[i]);
-                var ii = i;
+                var b = (Button)stemUniformGrid.Children[i];
+                var index = i;
                 b.Click += (s, e) =>
                 {
                     // A left-click solos this stem. Clicking the only enabled stem again turns all
                     // of them back on. A right-click or the mute button toggles just this stem.
-                    var ecnt = StemParams.Count(a => a.Enabled);
-                    if (StemParams[ii].Enabled)
+                    var enabledCount = StemParams.Count(a => a.Enabled);
+                    if (StemParams[index].Enabled)
                     {
 
-                        if (ecnt == 1)
+                        if (enabledCount == 1)
                         {
                             foreach (var sp in StemParams)
                                 sp.Enabled = true;
@@ -667,28 +664,28 @@ namespace nplay24
                         else
                         {
                             foreach (var sp in StemParams)
-                                sp.Enabled = sp.Index == ii ? true : false;
+                                sp.Enabled = sp.Index == index ? true : false;
                         }
 
                     }
                     else
                     {
                         foreach (var sp in StemParams)
-                            sp.Enabled = sp.Index == ii ? true : false;
+                            sp.Enabled = sp.Index == index ? true : false;
                     }
                 };
                 b.MouseRightButtonDown += (s, e) =>
                 {
-                    StemParams[ii].Enabled = !StemParams[ii].Enabled;
+                    StemParams[index].Enabled = !StemParams[index].Enabled;
                 };
 
-                var mb = (Button)(muteButtonsUniformGrid.Children[i]);
+                var mb = (Button)muteButtonsUniformGrid.Children[i];
                 mb.Click += (s, e) =>
                 {
-                    StemParams[ii].Enabled = !StemParams[ii].Enabled;
+                    StemParams[index].Enabled = !StemParams[index].Enabled;
                 };
 
-                var pc = (PotControl)(volumeUniformGrid.Children[i]);
+                var pc = (PotControl)volumeUniformGrid.Children[i];
                 pc.ToolTip = StemParams[i].Name;
                 pc.SetBinding(PotControl.ValueProperty, new Binding($"StemParams[{i}].Volume") { Mode = BindingMode.TwoWay });
             }
@@ -780,7 +777,7 @@ namespace nplay24
             // The empty type selects the same path that checkNeedsStemConvert tests, alongside the
             // four named stems.
             string[] types = ["", "other", "bass", "vocal", "drums"];
-            var aList = new List<string>();
+            var cacheFiles = new List<string>();
 
             for (int i = 0; i < fileList.Count; i++)
             {
@@ -790,27 +787,27 @@ namespace nplay24
                     string path = SpleeterWindow.GetAudioFilePath(f, type);
                     if (File.Exists(path))
                     {
-                        aList.Add(path);
+                        cacheFiles.Add(path);
                     }
                 }
             }
-            if (aList.Count != 0)
+            if (cacheFiles.Count != 0)
             {
                 string caption = "";
-                if (aList.Count <= 10)
+                if (cacheFiles.Count <= 10)
                 {
-                    caption = $"STEM キャッシュファイル {aList.Count} 個を削除します。\r\n" + string.Join(",\r\n", aList) + $"\r\nよろしいですか?\r\n";
+                    caption = $"STEM キャッシュファイル {cacheFiles.Count} 個を削除します。\r\n" + string.Join(",\r\n", cacheFiles) + $"\r\nよろしいですか?\r\n";
                 }
                 else
                 {
-                    caption = $"STEM キャッシュファイル {aList.Count} 個を削除します。よろしいですか?\r\n";
+                    caption = $"STEM キャッシュファイル {cacheFiles.Count} 個を削除します。よろしいですか?\r\n";
                 }
 
 
                 if (MessageBox.Show(caption, "", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     int cnt = 0;
-                    foreach (var f in aList)
+                    foreach (var f in cacheFiles)
                     {
                         try
                         {
@@ -820,9 +817,9 @@ namespace nplay24
                         catch (Exception) { }
                     }
                     // Files that could not be deleted are reported with the count that was.
-                    if (cnt != aList.Count)
+                    if (cnt != cacheFiles.Count)
                     {
-                        MessageBox.Show($"STEM キャッシュファイル {aList.Count} 個のうち {cnt} 個を削除しました。{aList.Count - cnt} 個は削除できませんでした。");
+                        MessageBox.Show($"STEM キャッシュファイル {cacheFiles.Count} 個のうち {cnt} 個を削除しました。{cacheFiles.Count - cnt} 個は削除できませんでした。");
                     }
                 }
             }
@@ -949,18 +946,18 @@ namespace nplay24
 
         public RepeatModes RepeatMode
         {
-            get => repeatModes;
+            get => repeatMode;
             set
             {
-                if (repeatModes == value) return;
-                repeatModes = value;
+                if (repeatMode == value) return;
+                repeatMode = value;
                 OnPropertyChanged(nameof(RepeatMode));
                 OnPropertyChanged(nameof(IsRepeatMode));
             }
         }
         public bool IsRepeatMode
         {
-            get => repeatModes == RepeatModes.ON; set
+            get => repeatMode == RepeatModes.ON; set
             {
                 RepeatMode = value ? RepeatModes.ON : RepeatModes.OFF;
             }

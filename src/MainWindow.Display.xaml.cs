@@ -340,7 +340,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // Split on the platform newline only; a file saved with other line endings comes through
         // as a single line.
         var lines = text.Split(Environment.NewLine, StringSplitOptions.None);
-        loadConfig1(lines);
+        loadConfigLines(lines);
         // Runs after the config lines are applied, so float state read from the preset is acted on
         // once all meters have their values.
         doFloatMeters();
@@ -373,10 +373,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             fontFamilyList.Add(font.Name);
         }
 
-        var us = sender as MenuItem;
+        var menu = sender as MenuItem;
         // Clears whatever the menu held before the first opening, which is replaced by the built
         // list.
-        us.Items.Clear();
+        menu.Items.Clear();
 
         {
             var item = new MenuItem()
@@ -387,8 +387,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             {
                 TypeFaceText = "Yu Gothic UI";
             };
-            us.Items.Add(item);
-            us.Items.Add(new Separator());
+            menu.Items.Add(item);
+            menu.Items.Add(new Separator());
         }
 
         foreach (var family in fontFamilyList)
@@ -404,7 +404,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             {
                 TypeFaceText = family;
             };
-            us.Items.Add(item);
+            menu.Items.Add(item);
         }
     }
 
@@ -485,12 +485,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private void TwUniformGrid_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (e.LeftButton != MouseButtonState.Pressed) return;
-        var un = TwUniformGrid;
         var tb = sender as TextBlock;
         if (tb == null) return;
         // Grid children run in the reverse order of the index the meter expects, so child 0 maps
         // to 11 and child 11 to 0.
-        var index = 11 - un.Children.IndexOf(tb);
+        var index = 11 - TwUniformGrid.Children.IndexOf(tb);
         // The modulo keeps the index within 0 to 11; a missing child (-1) would give 12, which
         // becomes 0.
         TwelveMeter.Instance.MouseDown( index % 12);
@@ -500,11 +499,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void TwUniformGrid_MouseUp(object sender, MouseButtonEventArgs e)
     {
-        var un = TwUniformGrid;
         var tb = sender as TextBlock;
         // Unlike MouseDown, no modulo or null check is applied here; this relies on capture
         // sending MouseUp only to the block pressed.
-        var index = 11 - un.Children.IndexOf(tb);
+        var index = 11 - TwUniformGrid.Children.IndexOf(tb);
         TwelveMeter.Instance.MouseUp(index);
         tb.ReleaseMouseCapture();
     }
@@ -552,34 +550,34 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             // The new window is not kept here; it is reached afterwards through
             // AlbumArtWindow.Instance.
-            var w = new AlbumArtWindow() { DataContext = this };
+            new AlbumArtWindow() { DataContext = this };
         }
-        var ins = AlbumArtWindow.Instance;
-        if(ins.WindowState == WindowState.Minimized)
+        var window = AlbumArtWindow.Instance;
+        if(window.WindowState == WindowState.Minimized)
         {
             // Show and Activate alone do not restore a minimized window, so its state is set back
             // to Normal first.
-            ins.WindowState = WindowState.Normal;
+            window.WindowState = WindowState.Normal;
         }
-        ins.Show();
-        ins.Activate();
-        ins.Focus();
+        window.Show();
+        window.Activate();
+        window.Focus();
     }
 
     private void albumCoverButton_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (AlbumArtWindow.Instance == null)
         {
-            var w = new AlbumArtWindow() { DataContext = this };
+            new AlbumArtWindow() { DataContext = this };
         }
-        var ins = AlbumArtWindow.Instance;
-        ins.Show();
-        ins.Activate();
+        var window = AlbumArtWindow.Instance;
+        window.Show();
+        window.Activate();
         // Setting Topmost on then off brings the window above others without leaving it pinned on
         // top.
-        ins.Topmost = true;
-        ins.Topmost = false;
-        ins.Focus();
+        window.Topmost = true;
+        window.Topmost = false;
+        window.Focus();
     }
 
     public string CurrentTimeText

@@ -353,13 +353,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var t = GetMeteringTime() - TimeSpan.FromSeconds(AutoRewindTime);
             TheAudioFileReader.CurrentTime = t < TimeSpan.Zero ? TimeSpan.Zero : t;
         }
-        Play2();
+        PlayWithoutRewind();
     }
 
     /// <summary>
     /// Starts, or resumes exactly where Pause left off.
     /// </summary>
-    public void Play2()
+    public void PlayWithoutRewind()
     {
         if (TheWaveOut == null || TheAudioFileReader == null) return;
         Mode = Mode switch
@@ -601,7 +601,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         return TimeSpan.FromMilliseconds(Math.Max(0, ms));
     }
 
-    public double GetMeteringTimeSeconds2()
+    public double GetMeteringTimeSeconds()
     {
         return GetMeteringTime().TotalSeconds;
     }

@@ -90,7 +90,7 @@ public partial class MainWindow
     /// Reads back the "Name value" lines that createConfigText writes. Unknown keys and lines that
     /// do not parse are skipped.
     /// </summary>
-    private void loadConfig1(string[] lines)
+    private void loadConfigLines(string[] lines)
     {
         foreach (var line in lines)
         {

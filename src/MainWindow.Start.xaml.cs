@@ -18,7 +18,7 @@ public partial class MainWindow
     private string totalTimeText = "";
     private bool isStereoDisplay;
     private bool isStemPlayMode;
-    private RepeatModes repeatModes = RepeatModes.OFF;
+    private RepeatModes repeatMode = RepeatModes.OFF;
     private PlayModes playMode = PlayModes.Folder;
     private bool isReversePlay;
     private string? typeFaceText;
@@ -130,7 +130,7 @@ public partial class MainWindow
         Activate();
     }
 
-    private void de(string dir)
+    private void openDirectory(string dir)
     {
         // LoadDirectory's first flag leaves bookmark mode.
         BrowserView1.LoadDirectory(dir, true, true, -1);

@@ -347,6 +347,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged, System.Windows
             return;
         }
 
-        loadConfig1(conf);
+        loadConfigLines(conf);
     }
 }

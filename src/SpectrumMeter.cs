@@ -48,7 +48,7 @@ namespace nplay24
 
             var buf = TheAudioBuffer;
             // Play position mapped to the interleaved buffer, moved down to a left sample.
-            long idx = (long)(MW.GetMeteringTimeSeconds2() / TheAudioFileReader.TotalTime.TotalSeconds * buf.LongLength);
+            long idx = (long)(MW.GetMeteringTimeSeconds() / TheAudioFileReader.TotalTime.TotalSeconds * buf.LongLength);
             if (idx % 2 == 1) idx--;
 
             // The window ends at the play position; samples before the start of the track are 0.

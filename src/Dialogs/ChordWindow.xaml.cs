@@ -102,10 +102,10 @@ public partial class ChordWindow : Window
                     e.Handled = true;
                 };
                 g.MouseLeftButtonUp += (s, e) => {
-                    // Play2 is called on release only when isPlayed was true at press time;
+                    // PlayWithoutRewind is called on release only when isPlayed was true at press time;
                     // otherwise the player stays paused.
                     if (isPlayed) {
-                        MainWindow.Instance.Play2();
+                        MainWindow.Instance.PlayWithoutRewind();
                     }
                     play_stop();
                     ClickedChordMatrixItem = null;
@@ -170,7 +170,7 @@ public partial class ChordWindow : Window
                 {
                     if (isPlayed)
                     {
-                        MainWindow.Instance.Play2();
+                        MainWindow.Instance.PlayWithoutRewind();
                     }
                     play_stop();
                     ClickedChordMatrixItem = null;
@@ -328,7 +328,7 @@ public partial class ChordWindow : Window
     {
         if (isPlayed)
         {
-            MainWindow.Instance.Play2();
+            MainWindow.Instance.PlayWithoutRewind();
         }
         play_stop();
         ClickedChordMatrixItem = null;

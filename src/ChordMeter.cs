@@ -56,7 +56,7 @@ namespace nplay24
             {
                 // Bin spacing of TheRawFFTResult, the lower half of a 32768-point FFT, e.g. 44100 Hz
                 // gives about 1.35 Hz per bin.
-                double freqResolution = TheAudioBufferWaveFormat.SampleRate * 0.5 / 16384;
+                double freqResolution = TheAudioBufferWaveFormat.SampleRate * 0.5 / FFT_SAMPLES;
 
                 double f1 = Util.GetFreq_0(27);
                 double f2 = Util.GetFreq_0(27 + 12 * OCTAVES);
@@ -86,21 +86,21 @@ namespace nplay24
                     else
                         GL.Color4(ForeColor.R * v, ForeColor.G * v, ForeColor.B * v, 1.0);
 
-                    // Despite its name this is the semitone within the octave, 0 to 11; frac is
-                    // the distance towards the next semitone.
-                    int octave = (int)Math.Truncate(d_noteNumber1);
-                    double frac = d_noteNumber1 - octave;
+                    // The semitone within the octave, 0 to 11; frac is the distance towards the next
+                    // semitone.
+                    int semitone = (int)Math.Truncate(d_noteNumber1);
+                    double frac = d_noteNumber1 - semitone;
 
                     // Runs only once, so only the first entry of note_maj is used.
                     for (int j = 0; j < 1; j++)
                     {
                         // Multiplying the semitone by 7 modulo 12 places notes in circle-of-fifths
                         // order, e.g. semitone 7 lands at position 1; each note takes a 30 degree
-                        // wedge, the added 0.5236 radians.
-                        double theta = ((((octave + note_maj[j]) * 7) % 12 + frac) / 12) * Math.PI * 2 - Math.PI / 2 - Math.PI / 6;
+                        // wedge, the added pi / 6 radians.
+                        double theta = ((((semitone + note_maj[j]) * 7) % 12 + frac) / 12) * Math.PI * 2 - Math.PI / 2 - Math.PI / 6;
                         GL.Vertex2(0, 0);
                         GL.Vertex2(Math.Cos(theta), Math.Sin(theta));
-                        GL.Vertex2(Math.Cos(theta + 0.5235987755982988), Math.Sin(theta + 0.5235987755982988));
+                        GL.Vertex2(Math.Cos(theta + Math.PI / 6), Math.Sin(theta + Math.PI / 6));
                     }
                 }
                 GL.End();

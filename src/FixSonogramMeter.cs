@@ -10,7 +10,7 @@ namespace nplay24
     {
         public static float[] MaxKeyBuffer = new float[1024];
 
-        private Complex[] fftsample = new Complex[16384];
+        private Complex[] fftsample = new Complex[FFT_SAMPLES];
         private float[] fft_theResult = new float[8192];
 
         public FixSonogramMeter(MeterGLWpfControl control) : base(control)
@@ -33,8 +33,8 @@ namespace nplay24
 
             fftsample = new Complex[FFT_SAMPLES];
 
-            // Log2 of 16384, so m is 14.
-            int m = (int)Math.Log(16384, 2.0);
+            // Log2 of FFT_SAMPLES, so m is 14.
+            int m = (int)Math.Log(FFT_SAMPLES, 2.0);
 
             int windowsize = 8192;
 
@@ -67,8 +67,7 @@ namespace nplay24
 
                 for (int i = 0; i < windowsize; i++)
                 {
-                    var fft = (float)Math.Sqrt(fftsample[i].X * fftsample[i].X + fftsample[i].Y * fftsample[i].Y);
-                    fft_theResult[i] = fft;
+                    fft_theResult[i] = (float)Math.Sqrt(fftsample[i].X * fftsample[i].X + fftsample[i].Y * fftsample[i].Y);
                 }
 
                 MaxKeyBuffer[x] = getMaxKey(fft_theResult);
@@ -79,21 +78,21 @@ namespace nplay24
                 {
                     // Rows are flipped so low frequencies sit at the bottom of the texture.
                     var pos = x + ((Tex.Height - 1 - y)) * Tex.Width;
-                    var noteNumber = (double)y / Tex.Height;
+                    var yRatio = (double)y / Tex.Height;
 
                     // logarithmic
-                    double d_noteNumber1 = Math.Pow((double)windowsize, noteNumber);
-                    double freq = d_noteNumber1 / windowsize * (windowsize - StartIndex) + StartIndex;
+                    double logScale = Math.Pow(windowsize, yRatio);
+                    double bin = logScale / windowsize * (windowsize - StartIndex) + StartIndex;
 
-                    float rawvalue = fft_theResult[(int)freq];
+                    float rawvalue = fft_theResult[(int)bin];
 
                     // Maps -110 dB to 0 and -70 dB to 1, clamped at both ends.
-                    double value00 = Math.Max(0, (30 + 20 * Math.Log10(rawvalue) + 40) / 40);
-                    value00 = Math.Min(value00, 1);
+                    double brightness = Math.Max(0, (30 + 20 * Math.Log10(rawvalue) + 40) / 40);
+                    brightness = Math.Min(brightness, 1);
 
-                    Tex.texture_array[pos * 3 + 0] = (byte)((c.R * 255) * value00);
-                    Tex.texture_array[pos * 3 + 1] = (byte)((c.G * 255) * value00);
-                    Tex.texture_array[pos * 3 + 2] = (byte)((c.B * 255) * value00);
+                    Tex.texture_array[pos * 3 + 0] = (byte)((c.R * 255) * brightness);
+                    Tex.texture_array[pos * 3 + 1] = (byte)((c.G * 255) * brightness);
+                    Tex.texture_array[pos * 3 + 2] = (byte)((c.B * 255) * brightness);
                 }
             }
 
@@ -175,15 +174,15 @@ namespace nplay24
             var ratio = MainWindow.Instance.TempoGrid1.Current;
             // Fades from 1 to 0 across each quarter of the tempo grid's cycle, making a beat pulse
             // trail.
-            var fromSec = (float)(1 - (ratio * 4 % 1));
-            float BEATTIME = 1f / (float)GLControl.ActualWidth;
+            var fade = (float)(1 - (ratio * 4 % 1));
+            float InvWidth = 1f / (float)GLControl.ActualWidth;
             // Trail length is 60 pixels times the pulse, drawn on the other side when playing in
             // reverse.
-            var pos2 = p - BEATTIME * 60f * fromSec * (MW.IsReversePlay ? -1f : 1f);
+            var pos2 = p - InvWidth * 60f * fade * (MW.IsReversePlay ? -1f : 1f);
 
             GL.Begin(PrimitiveType.Quads);
 
-            GL.Color4(1d, 1d, 1d, fromSec * 0.6);
+            GL.Color4(1d, 1d, 1d, fade * 0.6);
             GL.Vertex3(p, 1f, 0f);
             GL.Vertex3(p, 0f, 0f);
 

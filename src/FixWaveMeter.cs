@@ -32,17 +32,17 @@ namespace nplay24
 			if (TheAudioBuffer == null) return;
 			// Source samples per texture column; a buffer of 8,192,000 values gives 2000 per
 			// column.
-			double SpectrogramWidth = (double)TheAudioBuffer.LongLength / t.Width;
+			double samplesPerColumn = (double)TheAudioBuffer.LongLength / t.Width;
 
 			// The last column is never filled, so it keeps whatever the new texture was created
 			// with.
 			for (int i = 0; i < t.Width - 1; i++)
 			{
-				long startx = (long)(i * SpectrogramWidth);
+				long startx = (long)(i * samplesPerColumn);
 				// Column bounds are forced to even indices so every column starts on the first
 				// sample of an interleaved pair.
 				if (startx % 2 == 1) startx--;
-				long endx = (long)((i + 1) * SpectrogramWidth);
+				long endx = (long)((i + 1) * samplesPerColumn);
 				if (endx % 2 == 1) endx--;
 
 				float nMax = -1;
@@ -78,9 +78,9 @@ namespace nplay24
 					}
 					else
 					{
-						t.texture_array[idx * 3] = (byte)0;
-						t.texture_array[idx * 3 + 1] = (byte)0;
-						t.texture_array[idx * 3 + 2] = (byte)0;
+						t.texture_array[idx * 3] = 0;
+						t.texture_array[idx * 3 + 1] = 0;
+						t.texture_array[idx * 3 + 2] = 0;
 					}
 				}
 			}
@@ -105,7 +105,6 @@ namespace nplay24
 				return;
 			}
 
-			OpenTK.Wpf.GLWpfControl control = GLControl;
 			OpenTK.Graphics.OpenGL.GL.BlendFunc(OpenTK.Graphics.OpenGL.BlendingFactor.SrcAlpha, OpenTK.Graphics.OpenGL.BlendingFactor.OneMinusSrcAlpha);
 			OpenTK.Graphics.OpenGL.GL.MatrixMode(OpenTK.Graphics.OpenGL.MatrixMode.Projection);   // Select The Projection Matrix
 			OpenTK.Graphics.OpenGL.GL.LoadIdentity();                           // Reset The Projection Matrix
@@ -158,7 +157,7 @@ namespace nplay24
 			// Fade ramps from 1 down toward 0 over each quarter unit of TempoGrid1.Current, so the
 			// trail pulses four times per unit.
 			float fade = (float)(1.0 - (MainWindow.Instance.TempoGrid1.Current * 4.0) % 1.0);
-			float InvWidth = 1f / (float)control.ActualWidth;
+			float InvWidth = 1f / (float)GLControl.ActualWidth;
 			// The trail is 60 pixels wide at full fade and reaches left of the cursor, or right of
 			// it in reverse play; dividing by the control width converts pixels to unit space.
 			float right = posx - (InvWidth * 60 * fade * (MW.IsReversePlay ? -1 : 1));

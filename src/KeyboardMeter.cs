@@ -62,10 +62,10 @@ namespace nplay24
 			KeyWidth = Math.Max(5, width / 108);
 			double numkeys = (double)width / KeyWidth / 12;
 			// Narrow views start higher: 3 octaves or fewer start at 48, up to 4 at 36, otherwise
-			// at keyheight, which equals 24.
+			// at 24.
 			STARTKEY = (numkeys <= 3) ? 48 :
 				(numkeys <= 4) ? 36 :
-				keyheight;
+				24;
 
 			int top = height - keyheight;
 			// btop is below top, so black keys cover the upper 18 of the 24 pixel key strip.
@@ -114,9 +114,9 @@ namespace nplay24
 				// Additive blending lets overlapping spectrum bars add up in brightness.
 				OpenTK.Graphics.OpenGL.GL.BlendFunc(OpenTK.Graphics.OpenGL.BlendingFactor.One, OpenTK.Graphics.OpenGL.BlendingFactor.One);
 				OpenTK.Graphics.OpenGL.GL.Color4(ForeColor.R, ForeColor.G, ForeColor.B, 0.5f);
-				// TheRawFFTResult holds the 16384 bins below Nyquist of a 32768 point FFT, so each
-				// bin covers half the sample rate divided by 16384; at 44100 Hz that is about 1.35 Hz.
-				double deltaFreq = TheAudioBufferWaveFormat.SampleRate * 0.5 / 16384; // Pitch resolution [Hz/bin]
+				// TheRawFFTResult holds the FFT_SAMPLES bins below Nyquist of a 32768 point FFT, so each bin
+				// covers half the sample rate divided by FFT_SAMPLES, about 1.35 Hz at 44100 Hz.
+				double deltaFreq = TheAudioBufferWaveFormat.SampleRate * 0.5 / FFT_SAMPLES; // Pitch resolution [Hz/bin]
 				int start_note = STARTKEY;
 				double startfreq = Util.GetFreq_0(start_note);
 				double top_note = start_note + 12 * numkeys;
@@ -125,14 +125,14 @@ namespace nplay24
 				// Bins are capped at FFT_SAMPLES, the number below Nyquist.
 				int end_peakbin = Math.Min(FFT_SAMPLES, (int)(endfreq / deltaFreq));
 				OpenTK.Graphics.OpenGL.GL.Begin(OpenTK.Graphics.OpenGL.PrimitiveType.Quads);
-				double keywidth = KeyWidth / 2.0;
+				double halfKeyWidth = KeyWidth / 2.0;
 				// Bar brightness is scaled against the average level and clamped to 1.
 				double lvlratio = 2.0 / MW.AverageLevel;
 				for (int bin_idx = start_peakbin; bin_idx < end_peakbin; bin_idx++)
 				{
 					//Note Num = NoteNum0 + 12 * log2(Freq / 440)
 					double note = Util.GetNoteNumberDouble_5(deltaFreq * bin_idx);
-					bool cond = blackkeysarray[(int)note % 12];
+					bool isBlackKey = blackkeysarray[(int)note % 12];
 					double xpos = (note - start_note) * KeyWidth;
 					double val = Math.Min(1.0, SpectrumMeter.TheRawFFTResult[bin_idx] * lvlratio);
 					if (MW.KeyColorEffect)
@@ -145,12 +145,12 @@ namespace nplay24
 					{
 						OpenTK.Graphics.OpenGL.GL.Color4(ForeColor.R * val, ForeColor.G * val, ForeColor.B * val, 1d);
 					}
-					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos - keywidth, 0);
-					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos + keywidth, 0);
+					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos - halfKeyWidth, 0);
+					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos + halfKeyWidth, 0);
 					// Bars on black-key notes stop at the key strip; white-key bars reach the
 					// bottom.
-					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos + keywidth, cond ? top : height);
-					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos - keywidth, cond ? top : height);
+					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos + halfKeyWidth, isBlackKey ? top : height);
+					OpenTK.Graphics.OpenGL.GL.Vertex2(xpos - halfKeyWidth, isBlackKey ? top : height);
 				}
 				OpenTK.Graphics.OpenGL.GL.End();
 
@@ -178,8 +178,7 @@ namespace nplay24
 
 				// The frequency of the held key is printed near the top and its name above the key
 				// strip; the octave number is lastkey / 12 - 2.
-				string keystr = $"{lastkeyfreq:F1}";
-				GLText.DrawAscii(keystr, x, 9);
+				GLText.DrawAscii($"{lastkeyfreq:F1}", x, 9);
 				GLText.DrawAscii($"{keyNames[lastkey % 12]}{(lastkey / 12) - 2} ", x, top);
 
 
@@ -213,7 +212,7 @@ namespace nplay24
 			}
 			else
 			{
-				int w = (int)(((double)pos.X) * 7 / (KeyWidth * 12));
+				int w = (int)(pos.X * 7 / (KeyWidth * 12));
 				if (w >= 0)
 				{
 					key = STARTKEY + 12 * (w / 7) + white_idx[w % 7];

@@ -97,9 +97,9 @@ namespace nplay24
 			float peak0 = 0;
 			float peak1 = 0;
 
-			uint step = 2;
+			int step = 2;
 			// Steps back one frame at a time; w holds the left sample and w + 1 the right.
-			for (int w = idx; w >= startidx; w -= (int)step)
+			for (int w = idx; w >= startidx; w -= step)
 			{
 				peak0 = Math.Max(peak0, Math.Abs(TheAudioBuffer[w]));
 				peak1 = Math.Max(peak1, Math.Abs(TheAudioBuffer[w + 1]));
@@ -144,10 +144,10 @@ namespace nplay24
 			level[0] = (float)(CurrentLevels[0] == 0 ? 0 : ((40 + 20 * Math.Log10(CurrentLevels[0])) / 40));
 			level[1] = (float)(CurrentLevels[1] == 0 ? 0 : ((40 + 20 * Math.Log10(CurrentLevels[1])) / 40));
 
-			float[] peaklevel = new float[2];
+			float[] rmsDb = new float[2];
 			int k;
 
-			float[] meterPeak = new float[2];
+			float[] rmsLevel = new float[2];
 
 			float width = (float)GLControl.ActualWidth;
 
@@ -176,8 +176,8 @@ namespace nplay24
 
 				// RMS in dB with the sine offset; an RMS of 0 gives negative infinity, so the bar
 				// length is set to 0 in that case.
-				peaklevel[k] = (float)(AES_OFFSET + 20 * Math.Log10(RMSValues[k]));
-				meterPeak[k] = RMSValues[k] == 0 ? 0 : (float)((40 + peaklevel[k]) / 40);
+				rmsDb[k] = (float)(AES_OFFSET + 20 * Math.Log10(RMSValues[k]));
+				rmsLevel[k] = RMSValues[k] == 0 ? 0 : (40 + rmsDb[k]) / 40;
 
 			}
 
@@ -186,9 +186,9 @@ namespace nplay24
 			GL.ColorMaterial(MaterialFace.Front, ColorMaterialParameter.AmbientAndDiffuse);
 			GL.Enable(EnableCap.ColorMaterial);
 
-			int height = 4;
-			int centerheight = (int)((GLControl.ActualHeight - height) / 2.0);
-			int bottomheight = centerheight + height;
+			int gap = 4;
+			int centerheight = (int)((GLControl.ActualHeight - gap) / 2.0);
+			int bottomheight = centerheight + gap;
 
 
 			Color4 color;
@@ -224,7 +224,7 @@ namespace nplay24
 				GL.Color4(Color4.Black);
 				GL.Vertex2(0, centerheight);
 				GL.Vertex2(0, 0);
-				GL.Color4(color.R * meterPeak[ch], color.G * meterPeak[ch], color.B * meterPeak[ch], 1.0f);
+				GL.Color4(color.R * rmsLevel[ch], color.G * rmsLevel[ch], color.B * rmsLevel[ch], 1.0f);
 				GL.Vertex2(level[ch] * width, 0);
 				GL.Vertex2(level[ch] * width, centerheight);
 				GL.End();
@@ -234,8 +234,8 @@ namespace nplay24
 				GL.Vertex2(0, centerheight);
 				GL.Vertex2(0, 0);
 				GL.Color4(color.R * level[ch], color.G * level[ch], color.B * level[ch], 1.0f);
-				GL.Vertex2(meterPeak[ch] * width, 0);
-				GL.Vertex2(meterPeak[ch] * width, centerheight);
+				GL.Vertex2(rmsLevel[ch] * width, 0);
+				GL.Vertex2(rmsLevel[ch] * width, centerheight);
 				GL.End();
 
 
@@ -262,12 +262,12 @@ namespace nplay24
 				GL.End();
 
 				GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
-				GL.Color4(new Color4(0.0f, 0.0f, 0.0f, 1.0f));
-				string s = $"{peaklevel[ch]:F1}";
-				int height2 = s.Length * 7;
+				GL.Color4(Color4.Black);
+				string s = $"{rmsDb[ch]:F1}";
+				int textWidth = s.Length * 7;
 				// The dB text ends one pixel before the RMS bar's end, assuming 7 pixels per
 				// character.
-				GLText.DrawAscii(s, (float)(meterPeak[ch] * width - height2 - 1), 5 + centerheight / 2);
+				GLText.DrawAscii(s, (float)(rmsLevel[ch] * width - textWidth - 1), 5 + centerheight / 2);
 
 			}
 			GL.PopMatrix();

@@ -104,22 +104,22 @@ namespace nplay24
             ctxmenu.Closed += Ctxmenu_Closed;
 
             MainWindow? mw = MainWindow.Instance;
-            List<BItem>? bitems = mw?.BrowserView1?.BItems ?? null;
+            List<BItem>? bitems = mw?.BrowserView1?.BItems;
             // Without a browser item list no menu is built or opened, so ctxmenu is reset at once.
             if (bitems == null) { ctxmenu = null; return; }
             if (IsFavEnabled && Bookmark.BookmarkDic.Count > 0)
             {
                 MenuItem fav = new MenuItem();
                 fav.Header = "Favorites";
-                List<BItem> bbs = Bookmark.BookmarkDic
+                List<BItem> favorites = Bookmark.BookmarkDic
                     .Select(a => a.Value).ToList();
                 // Favourites are listed in order of DisplayName so the submenu does not follow
                 // dictionary order.
-                bbs.Sort((a, b) =>
+                favorites.Sort((a, b) =>
                 {
                     return string.Compare(a.DisplayName, b.DisplayName);
                 });
-                foreach (BItem b in bbs)
+                foreach (BItem b in favorites)
                 {
                     MenuItem mi = new MenuItem();
                     mi.Header = b.DisplayName;
@@ -200,13 +200,13 @@ namespace nplay24
             MainWindow? mw = MainWindow.Instance;
             if (Bookmark.BookmarkDic.Count > 0)
             {
-                List<BItem> bbs = Bookmark.BookmarkDic
+                List<BItem> favorites = Bookmark.BookmarkDic
                     .Select(a => a.Value).ToList();
-                bbs.Sort((a, b) =>
+                favorites.Sort((a, b) =>
                 {
                     return string.Compare(a.DisplayName, b.DisplayName);
                 });
-                foreach (BItem b in bbs)
+                foreach (BItem b in favorites)
                 {
                     MenuItem mi = new MenuItem();
                     mi.Header = b.DisplayName;
@@ -335,8 +335,8 @@ namespace nplay24
         {
             // The click position is turned into a fraction of the bar width, e.g. X = 150 on a
             // 300-wide bar gives 0.5 for Seek.
-            double seekTime = e.GetPosition(progressBar).X / progressBar.ActualWidth;
-            MW!.Seek(seekTime);
+            double fraction = e.GetPosition(progressBar).X / progressBar.ActualWidth;
+            MW!.Seek(fraction);
 
             // Marked handled so the press does not bubble to the window and start a drag or a
             // play/pause click.
@@ -366,8 +366,8 @@ namespace nplay24
             {
                 // Same fraction as on mouse-down; with capture the pointer can go outside the bar,
                 // so X may give a value below 0 or above 1.
-                double seekTime = e.GetPosition(progressBar).X / progressBar.ActualWidth;
-                MW!.Seek(seekTime);
+                double fraction = e.GetPosition(progressBar).X / progressBar.ActualWidth;
+                MW!.Seek(fraction);
                 e.Handled = true;
             }
         }

@@ -20,7 +20,7 @@ namespace nplay24
             // must lower-case the same way.
             string address = bitem.Path.ToLower();
 
-            if (BookmarkDic.TryGetValue(address, out BItem bitem0))
+            if (BookmarkDic.TryGetValue(address, out _))
             {
                 if (!star)
                 {
@@ -54,16 +54,14 @@ namespace nplay24
         public static void SaveBookmarks()
         {
             StringBuilder sb = new StringBuilder();
-            string bookmarks;
 
             // One encoded line per starred item; LoadBookmarks reads the file back line by line.
             foreach (var kvp in Bookmark.BookmarkDic)
             {
-                string encoded = kvp.Value.Encode();
-                sb.AppendLine(encoded);
+                sb.AppendLine(kvp.Value.Encode());
             }
 
-            bookmarks = getBookmarksFile();
+            string bookmarks = getBookmarksFile();
 
             try
             {
@@ -86,15 +84,15 @@ namespace nplay24
 
             try
             {
-                string[] b2 = File.ReadAllLines(bookmarks);
+                string[] lines = File.ReadAllLines(bookmarks);
 
-                foreach (var sline in b2)
+                foreach (var line in lines)
                 {
-                    if (sline.StartsWith("#"))
+                    if (line.StartsWith("#"))
                         continue;
 
                     BItem bookmark = new BItem();
-                    if (bookmark.Decode(sline))
+                    if (bookmark.Decode(line))
                     {
                         // A second line whose path matches an earlier one, ignoring case, makes
                         // Add throw; loading then stops, and entries read before it stay.

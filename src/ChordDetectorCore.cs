@@ -60,14 +60,13 @@ namespace nplay24
             {
                 for (int ki = 0; ki < 12; ki++)
                 {
-                    string cname = KeyName[ki] + ChordStructs[ci].Name;
                     ChordMatrixItem cmi = new ChordMatrixItem { Intensity = 0 };
                     cmi.ChordName = new ChordName()
                     {
                         ChordIndex = ci,
                         Key = ki,
                         Bass = ki,
-                        Text = cname,
+                        Text = KeyName[ki] + ChordStructs[ci].Name,
                     };
 
                     ChordMatrixItems[ki, ci] = cmi;
@@ -96,9 +95,9 @@ namespace nplay24
             {
                 for (int c = m.GetLowerBound(1); c <= cols; c++)
                 {
-                    ChordMatrixItem cni = m[r, c];
-                    cni.Intensity = 0;
-                    cni.PlayCount = 0;
+                    ChordMatrixItem item = m[r, c];
+                    item.Intensity = 0;
+                    item.PlayCount = 0;
                 }
             }
 
@@ -119,7 +118,7 @@ namespace nplay24
             int amax_bi = 0;
             int amax_ci = 0;
 
-            double min_cx = double.MaxValue;
+            double min_cs = double.MaxValue;
             for (int ci = 0; ci < ChordCount; ci++)
             {
                 var cs = ChordStructs[ci];
@@ -155,7 +154,7 @@ namespace nplay24
                     }
 
                     max_cs = Math.Max(max_cs, score);
-                    min_cx = Math.Min(min_cx, score);
+                    min_cs = Math.Min(min_cs, score);
                 }
             }
 
@@ -164,13 +163,13 @@ namespace nplay24
             {
                 // When every score equals max_cs this range is zero and the division below gives
                 // NaN.
-                double max_range = max_cs - min_cx;
+                double max_range = max_cs - min_cs;
                 for (int ci = 0; ci < ChordCount; ci++)
                 {
                     for (int ki = 0; ki < 12; ki++)
                     {
                         var item = ChordMatrixItems[ki, ci];
-                        double pp = (item.Score - min_cx) / max_range;
+                        double pp = (item.Score - min_cs) / max_range;
                         // Only the top fifth of the range survives: pp 0.9 becomes 0.5, pp 0.8 or
                         // below becomes 0, and squaring then gives 0.25 and 0.
                         pp = Math.Max(0, 1 - (1 - pp) * 5);
@@ -374,11 +373,11 @@ C4.4,    5af,     10,,,,r1P4m7+9
                     {
                         for (int k = 0; k < 12; k++)
                         {
-                            var aaa = ShiftBit(cs.Bits, k);
+                            var shifted = ShiftBit(cs.Bits, k);
                             // Slash chords whose root lies within one semitone of the bass,
                             // counting linearly without wrap, are skipped.
-                            var bbb = Math.Abs(bass - k);
-                            if (aaa == bits && bbb > 1)
+                            var distance = Math.Abs(bass - k);
+                            if (shifted == bits && distance > 1)
                             {
                                 chordNames.Add(new ChordName() { Text = KeyName[k] + cs.Name + "/" + KeyName[bass], Key = k, ChordIndex = i, Bass = bass });
                                 cnt++;

@@ -8,7 +8,7 @@ namespace nplay24 {
 
 		// [0, 127]
 		public static double GetFreq_5(int notenumber) {
-			// Offsets by half a semitone, so 69 maps to about 452.9 Hz at 440 tuning.
+			// Offsets by half a semitone, so 69 maps to about 427.5 Hz at 440 tuning.
 			return Tuning * Math.Pow(2.0, (notenumber - 69.5) / 12);
 		}
 		public static double GetFreq_0(double notenumber) {

@@ -54,8 +54,7 @@ public partial class ChordWindow : Window
                 System.Windows.Media.Color.FromArgb(255,
                     (byte)(c.R*255), (byte)(c.G*255), (byte)(c.B*255));
             KeyColor[i] = wc;
-            SolidColorBrush b = new SolidColorBrush(wc);
-            KeyColorBrushes[i] = b;
+            KeyColorBrushes[i] = new SolidColorBrush(wc);
         }
     }
 
@@ -78,7 +77,6 @@ public partial class ChordWindow : Window
                 grids[key, chordID] = g;
 
                 ChordDetectorCore.ChordMatrixItem vm = ChordDetectorCore.ChordMatrixItems[key, chordID];
-                UIElementCollection gc = g.Children;
                 TextBlock tb = new() {
                     Text = vm.ChordName.Text,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -87,7 +85,7 @@ public partial class ChordWindow : Window
                     Foreground = Brushes.White,
                     TextAlignment = TextAlignment.Center,
                 };
-                gc.Add(tb);
+                g.Children.Add(tb);
                 g.MouseLeftButtonDown += (s, e) => {
                     // The playing state is recorded before pausing so that release resumes only
                     // when playback was running at press time.
@@ -134,7 +132,6 @@ public partial class ChordWindow : Window
                 bestUniformGrid.Children.Add(g);
                 bestGrids[key, pos] = g;
 
-                UIElementCollection gc = g.Children;
                 TextBlock tb = new()
                 {
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
@@ -144,7 +141,7 @@ public partial class ChordWindow : Window
                     TextAlignment = System.Windows.TextAlignment.Left,
                     Margin = new(2, 0, 0, 0)
                 };
-                gc.Add(tb);
+                g.Children.Add(tb);
 
                 // The loop variables are copied so that each handler keeps its own key and rank
                 // instead of sharing the loop's variables.
@@ -191,45 +188,42 @@ public partial class ChordWindow : Window
             for (int key = 0; key < 12; key++)
             {
                 ChordDetectorCore.ChordMatrixItem cmi = ChordDetectorCore.ChordMatrixItems[key, chordID];
-                TextBlock sw = (grids[key, chordID].Children[0] as TextBlock)!;
+                TextBlock tb = (grids[key, chordID].Children[0] as TextBlock)!;
 
                 // The clicked chord is checked before the top chord, so red wins when the two are
                 // the same item.
                 if (cmi == ClickedChordMatrixItem)
                 {
-                    sw.Foreground = Brushes.White;
-                    sw.Background = Brushes.Red;
+                    tb.Foreground = Brushes.White;
+                    tb.Background = Brushes.Red;
                 }
                 else if (cmi == ChordDetectorCore.TopChordMatrixItem)
                 {
-                    sw.Foreground = Brushes.Black;
-                    sw.Background = Brushes.DeepSkyBlue;
+                    tb.Foreground = Brushes.Black;
+                    tb.Background = Brushes.DeepSkyBlue;
                 }
                 else
                 {
                     // Intensity is scaled to 0-255 for the blue channel; a value of 0.5 gives blue
                     // 127.
                     byte grayByte = (byte)(cmi.Intensity*255);
-                    SolidColorBrush b = new SolidColorBrush(
+                    tb.Background = new SolidColorBrush(
                         System.Windows.Media.Color.FromArgb(255, 0,0, grayByte));
-                    sw.Background = b;
 
                     if (cmi.PlayCount != 0)
                     {
                         // Chords with a nonzero PlayCount get cyan text at least 96 bright, and
                         // the rest grey text at least 48, so no name ever turns invisible on a
                         // dark cell.
-                        byte grayByte2 = (byte)System.Math.Max((byte)96, grayByte);
-                        SolidColorBrush b1 = new SolidColorBrush(
+                        byte grayByte2 = System.Math.Max((byte)96, grayByte);
+                        tb.Foreground = new SolidColorBrush(
                         System.Windows.Media.Color.FromArgb(255, 0,grayByte2,grayByte2));
-                        sw.Foreground = b1;
                     }
                     else
                     {
-                        byte grayByte2 = (byte)System.Math.Max((byte)48, grayByte);
-                        SolidColorBrush b1 = new SolidColorBrush(
+                        byte grayByte2 = System.Math.Max((byte)48, grayByte);
+                        tb.Foreground = new SolidColorBrush(
                         System.Windows.Media.Color.FromArgb(255, grayByte2,grayByte2, grayByte2));
-                        sw.Foreground = b1;
                     }
                 }
             }
@@ -243,25 +237,25 @@ public partial class ChordWindow : Window
             for (int chordID = 0; chordID < chordMatrixItemList.Count; chordID++)
             {
                 ChordDetectorCore.ChordMatrixItem? cmi = chordMatrixItemList[chordID];
-                TextBlock sw = (bestGrids[keyID, chordID].Children[0] as TextBlock)!;
-                sw.Text = cmi?.ChordName.Text;
+                TextBlock tb = (bestGrids[keyID, chordID].Children[0] as TextBlock)!;
+                tb.Text = cmi?.ChordName.Text;
 
                 if (cmi != null)
                 {
                     if (cmi == ClickedChordMatrixItem)
                     {
-                        sw.Foreground = Brushes.White;
-                        sw.Background = Brushes.Red;
+                        tb.Foreground = Brushes.White;
+                        tb.Background = Brushes.Red;
                     }
                     else if (cmi == ChordDetectorCore.TopChordMatrixItem)
                     {
-                        sw.Foreground = Brushes.Black;
-                        sw.Background = KeyColorBrushes[keyID];
+                        tb.Foreground = Brushes.Black;
+                        tb.Background = KeyColorBrushes[keyID];
                     }
                     else
                     {
-                        sw.Foreground = KeyColorBrushes[keyID];
-                        sw.Background = Brushes.Black;
+                        tb.Foreground = KeyColorBrushes[keyID];
+                        tb.Background = Brushes.Black;
                     }
                 }
             }
@@ -272,7 +266,7 @@ public partial class ChordWindow : Window
             // When there is no top chord, the big label keeps showing its last text and colour.
             if (chordName != null)
             {
-                oneChordTextBlock.Text = chordName?.Text;
+                oneChordTextBlock.Text = chordName.Text;
                 oneChordGrid.Background = KeyColorBrushes[chordName.Bass];
             }
         }
@@ -344,8 +338,8 @@ public partial class ChordWindow : Window
             ChordName? chordName = ChordDetectorCore.TopChordMatrixItem?.ChordName;
             if (chordName == null) { isPlayed = false; return; }
 
-            oneChordTextBlock.Text = chordName?.Text;
-            oneChordGrid.Background = KeyColorBrushes[chordName!.Bass];
+            oneChordTextBlock.Text = chordName.Text;
+            oneChordGrid.Background = KeyColorBrushes[chordName.Bass];
 
             if (e.LeftButton == MouseButtonState.Pressed)
             {

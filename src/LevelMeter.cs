@@ -267,7 +267,7 @@ namespace nplay24
 				int textWidth = s.Length * 7;
 				// The dB text ends one pixel before the RMS bar's end, assuming 7 pixels per
 				// character.
-				GLText.DrawAscii(s, (float)(rmsLevel[ch] * width - textWidth - 1), 5 + centerheight / 2);
+				GLText.DrawAscii(s, rmsLevel[ch] * width - textWidth - 1, 5 + centerheight / 2);
 
 			}
 			GL.PopMatrix();

@@ -437,26 +437,26 @@ namespace nplay24
 
             var threshold = 6;
             if (Math.Abs(tempo - tap) < threshold) return tempo;
-            var d2x = tempo * 3.0;
-            if (Math.Abs(d2x - tap) < threshold) return d2x;
+            var triple = tempo * 3.0;
+            if (Math.Abs(triple - tap) < threshold) return triple;
 
-            var d2 = tempo * 2.0;
-            if (Math.Abs(d2 - tap) < threshold) return d2;
+            var twice = tempo * 2.0;
+            if (Math.Abs(twice - tap) < threshold) return twice;
 
-            var d = tempo * 1.0 / 2.0;
-            if (Math.Abs(d - tap) < threshold) return d;
+            var half = tempo * 1.0 / 2.0;
+            if (Math.Abs(half - tap) < threshold) return half;
 
-            var m = tempo * 3.0 / 2.0;
-            if (Math.Abs(m - tap) < threshold) return m;
+            var threeHalves = tempo * 3.0 / 2.0;
+            if (Math.Abs(threeHalves - tap) < threshold) return threeHalves;
 
-            var m2 = tempo * 2.0 / 3.0;
-            if (Math.Abs(m2 - tap) < threshold) return m2;
+            var twoThirds = tempo * 2.0 / 3.0;
+            if (Math.Abs(twoThirds - tap) < threshold) return twoThirds;
 
-            var m3 = tempo * 4.0 / 3.0;
-            if (Math.Abs(m3 - tap) < threshold) return m3;
+            var fourThirds = tempo * 4.0 / 3.0;
+            if (Math.Abs(fourThirds - tap) < threshold) return fourThirds;
 
-            var m4 = tempo * 3.0 / 4.0;
-            if (Math.Abs(m4 - tap) < threshold) return m4;
+            var threeQuarters = tempo * 3.0 / 4.0;
+            if (Math.Abs(threeQuarters - tap) < threshold) return threeQuarters;
             return tempo;
         }
 
